@@ -17,9 +17,9 @@ namespace RR3CommunityServer.Controllers
         {
             try
             {
-                var utilPath = @"I:\FlatOut Assets Pack\rr3server\xapkbnkutil\xapklbnkutil.exe";
-                var inputPath = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\data", request.FileName);
-                var outputPath = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\extracted", request.OutputPath);
+                var utilPath = Config.AssetUtilPath;
+                var inputPath = ResolveUnder(Config.DataFolder, request.FileName);
+                var outputPath = ResolveUnder(Config.ExtractedFolder, request.OutputPath);
 
                 if (inputPath == null || outputPath == null)
                     return BadRequest(new { success = false, message = "Invalid file name or output path" });
@@ -83,9 +83,9 @@ namespace RR3CommunityServer.Controllers
         {
             try
             {
-                var utilPath = @"I:\FlatOut Assets Pack\rr3server\xapkbnkutil\xapklbnkutil.exe";
-                var inputPath = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\extracted", request.FileName);
-                var outputPath = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\packed", request.OutputPath);
+                var utilPath = Config.AssetUtilPath;
+                var inputPath = ResolveUnder(Config.ExtractedFolder, request.FileName);
+                var outputPath = ResolveUnder(Config.PackedFolder, request.OutputPath);
 
                 if (inputPath == null || outputPath == null)
                     return BadRequest(new { success = false, message = "Invalid file name or output path" });
@@ -145,9 +145,9 @@ namespace RR3CommunityServer.Controllers
         {
             try
             {
-                var utilPath = @"I:\FlatOut Assets Pack\rr3server\xapkbnkutil\xapklbnkutil.exe";
-                var inputDir = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\data", request.InputDirectory);
-                var outputDir = ResolveUnder(@"I:\FlatOut Assets Pack\rr3server\extracted", request.OutputDirectory);
+                var utilPath = Config.AssetUtilPath;
+                var inputDir = ResolveUnder(Config.DataFolder, request.InputDirectory);
+                var outputDir = ResolveUnder(Config.ExtractedFolder, request.OutputDirectory);
 
                 if (inputDir == null || outputDir == null)
                     return BadRequest(new { success = false, message = "Invalid input or output directory" });
@@ -211,7 +211,7 @@ namespace RR3CommunityServer.Controllers
         {
             try
             {
-                var dataDir = @"I:\FlatOut Assets Pack\rr3server\data";
+                var dataDir = Config.DataFolder;
                 var scanDir = ResolveUnder(dataDir, directory ?? dataDir);
 
                 if (scanDir == null)

@@ -18,7 +18,7 @@ namespace RR3CommunityServer.Controllers
             {
                 // Collect actual assets from game data directory
                 var assets = new List<AssetManifestEntry>();
-                var dataPath = @"I:\FlatOut Assets Pack\rr3server\data";
+                var dataPath = Config.DataFolder;
 
                 if (Directory.Exists(dataPath))
                 {
@@ -64,7 +64,7 @@ namespace RR3CommunityServer.Controllers
                 assetPath = SanitizePath(assetPath);
 
                 // For actual assets, check in data directory
-                var dataPath = @"I:\FlatOut Assets Pack\rr3server\data";
+                var dataPath = Config.DataFolder;
                 var filePath = Path.GetFullPath(Path.Combine(dataPath, assetPath.TrimStart('/')));
                 if (!filePath.StartsWith(dataPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return NotFound(new { success = false, message = "Asset not found" });
@@ -96,7 +96,7 @@ namespace RR3CommunityServer.Controllers
             try
             {
                 assetPath = SanitizePath(assetPath);
-                var dataPath = @"I:\FlatOut Assets Pack\rr3server\data";
+                var dataPath = Config.DataFolder;
                 var filePath = Path.GetFullPath(Path.Combine(dataPath, assetPath.TrimStart('/')));
                 if (!filePath.StartsWith(dataPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return NotFound(new { success = false, message = "Asset not found" });

@@ -366,7 +366,7 @@ public class FriendsController : ControllerBase
             // Exclude the requesting user from results
             if (requestingUserId.HasValue)
             {
-                usersQuery = usersQuery.Where(u => u.UserId != requestingUserId.Value);
+                usersQuery = usersQuery.Where(u => u.Id != requestingUserId.Value);
             }
 
             var users = await usersQuery
@@ -730,7 +730,7 @@ public class FriendsController : ControllerBase
             foreach (var club in clubs)
             {
                 var leader = await context.Users
-                    .FirstOrDefaultAsync(u => u.UserId == club.LeaderId);
+                    .FirstOrDefaultAsync(u => u.Id == club.LeaderId);
 
                 var memberCount = await context.ClubMembers
                     .CountAsync(m => m.ClubId == club.ClubId && m.MemberStatus == "approved");

@@ -29,7 +29,7 @@ public class LeaderboardsController : ControllerBase
                     .Where(r => r.TrialId == trialId)
                     .Join(context.Users,
                         r => r.UserId,
-                        u => u.UserId,
+                        u => u.Id,
                         (r, u) => new { Record = r, User = u })
                     .Where(x => x.User.SynergyId == synergyId)
                     .Select(x => (int?)x.Record.Rank)
@@ -39,7 +39,7 @@ public class LeaderboardsController : ControllerBase
             }
 
             // Get top records with pagination
-            var trialExists = await context.TimeTrials.AnyAsync(t => t.TrialId == trialId);
+            var trialExists = await context.TimeTrials.AnyAsync(t => t.Id == trialId);
             if (!trialExists)
             {
                 return NotFound(new { error = $"Trial {trialId} not found" });
@@ -52,7 +52,7 @@ public class LeaderboardsController : ControllerBase
                 .Take(limit)
                 .Join(context.Users,
                     r => r.UserId,
-                    u => u.UserId,
+                    u => u.Id,
                     (r, u) => new TimeTrialLeaderboardEntry
                     {
                         Rank = r.Rank,
@@ -139,7 +139,7 @@ public class LeaderboardsController : ControllerBase
                 .Take(limit)
                 .Join(context.Users,
                     r => r.UserId,
-                    u => u.UserId,
+                    u => u.Id,
                     (r, u) => new TimeTrialLeaderboardEntry
                     {
                         Rank = r.Rank,
@@ -161,7 +161,7 @@ public class LeaderboardsController : ControllerBase
                     .Where(r => r.TrialId == trial.TrialId)
                     .Join(context.Users,
                         r => r.UserId,
-                        u => u.UserId,
+                        u => u.Id,
                         (r, u) => new { r.Rank, r.Time, u.SynergyId })
                     .Where(x => x.SynergyId == synergyId)
                     .FirstOrDefaultAsync();
@@ -200,7 +200,7 @@ public class LeaderboardsController : ControllerBase
         {
             using var context = new RR3DbContext();
 
-            Dictionary<string, int> topRecords;
+            Dictionary<int, int> topRecords;
 
             switch (metric.ToLower())
             {
@@ -240,7 +240,7 @@ public class LeaderboardsController : ControllerBase
             // Get user details for top players
             var userIds = topRecords.Keys.ToList();
             var users = await context.Users
-                .Where(u => userIds.Contains(u.UserId))
+                .Where(u => userIds.Contains(u.Id))
                 .AsNoTracking()
                 .ToListAsync();
 
@@ -298,11 +298,11 @@ public class LeaderboardsController : ControllerBase
                 .OrderBy(r => r.TrialId)
                 .Join(context.TimeTrials,
                     r => r.TrialId,
-                    t => t.TrialId,
+                    t => t.Id,
                     (r, t) => new
                     {
                         r.TrialId,
-                        TrialName = t.TrialName,
+                        TrialName = t.Name,
                         r.Rank,
                         r.Time,
                         r.CarUsed,
@@ -361,18 +361,18 @@ public class LeaderboardsController : ControllerBase
 
             // Get trial names for common trials
             var trials = await context.TimeTrials
-                .Where(t => commonTrialIds.Contains(t.TrialId))
+                .Where(t => commonTrialIds.Contains(t.Id))
                 .AsNoTracking()
                 .ToListAsync();
 
             var comparisons = commonTrialIds
                 .Select(trialId =>
                 {
-                    var trial = trials.FirstOrDefault(t => t.TrialId == trialId);
+                    var trial = trials.FirstOrDefault(t => t.Id == trialId);
                     return new
                     {
                         trialId,
-                        trialName = trial?.TrialName ?? "Unknown",
+                        trialName = trial?.Name ?? "Unknown",
                         player1Rank = record1[trialId].Rank,
                         player1Time = record1[trialId].Time,
                         player2Rank = record2[trialId].Rank,
@@ -430,24 +430,14 @@ public class LeaderboardsController : ControllerBase
             var userId = entry.UserId;
 
             // Get user for response
-            var user = await context.Users.FirstOrDefaultAsync(u => u.UserId == userId);
+            var user = await context.Users.FirstOrDefaultAsync(u => u.Id == userId);
 
             Console.WriteLine($"[DeleteLeaderboardEntry] Admin deleted entry {id} - Trial {trialId}, User: {user?.Username}");
 
             await context.SaveChangesAsync();
 
             // Recalculate ranks
-            var remainingEntries = await context.Records
-                .Where(r => r.TrialId == trialId)
-                .OrderBy(r => r.Time) // Use Time for proper HH:MM:SS.MS format comparison
-                .ToListAsync();
-
-            for (var i = 0; i < remainingEntries.Count; i++)
-            {
-                remainingEntries[i].Rank = i + 1;
-            }
-
-            await context.SaveChangesAsync();
+            var remainingEntries = await context.RankRecordsAsync(trialId);
 
             return Ok(new
             {

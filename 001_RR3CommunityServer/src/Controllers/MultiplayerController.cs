@@ -30,7 +30,7 @@ public class MultiplayerController : ControllerBase
             QueueId = entry.QueueId,
             Status = entry.Status,
             Position = entry.Position,
-            JoinedAtUnix = ((DateTimeOffset)entry.JoinedAt).ToUnixTimeSeconds(),
+            JoinedAtUnix = ((DateTimeOffset)entry.QueuedAt).ToUnixTimeSeconds(),
             SessionId = entry.SessionId
         });
     }
@@ -54,7 +54,7 @@ public class MultiplayerController : ControllerBase
             QueueId = entry.QueueId,
             Status = entry.Status,
             Position = entry.Position,
-            JoinedAtUnix = ((DateTimeOffset)entry.JoinedAt).ToUnixTimeSeconds(),
+            JoinedAtUnix = ((DateTimeOffset)entry.QueuedAt).ToUnixTimeSeconds(),
             SessionId = entry.SessionId
         });
     }
@@ -95,18 +95,18 @@ public class MultiplayerController : ControllerBase
             Track = session.Track,
             Status = session.Status,
             MaxPlayers = session.MaxPlayers,
-            CurrentPlayerCount = session.CurrentPlayerCount,
+            CurrentPlayerCount = session.Participants.Count,
             QueueId = session.QueueId,
             CountdownEndsAt = session.CountdownEndsAt.HasValue ? ((DateTimeOffset)session.CountdownEndsAt.Value).ToUnixTimeSeconds() : null,
-            Players = session.Players.Select(p => new RacePlayerResponse
+            Players = session.Participants.Select(p => new RacePlayerResponse
             {
-                UserId = p.Id,
-                Username = p.Username,
-                SynergyId = p.SynergyId,
+                UserId = p.UserId,
+                Username = p.User.Username,
+                SynergyId = p.User.SynergyId,
                 Slot = p.Slot,
                 Status = p.Status,
                 FinishPosition = p.FinishPosition,
-                FinishTime = p.FinishTime,
+                FinishTime = p.RaceTime,
                 IsReady = p.IsReady
             }).ToList()
         });
@@ -122,7 +122,7 @@ public class MultiplayerController : ControllerBase
         var db = HttpContext.Items["Database"] as ICommunityServerDatabase;
         if (db == null) return StatusCode(500);
 
-        RacePlayer player;
+        RaceParticipant player;
         RaceSession? session;
 
         if (sessionId != null)
@@ -138,7 +138,7 @@ public class MultiplayerController : ControllerBase
             return BadRequest(new SynergyErrorResponse("542", "Must provide either sessionId or joinCode"));
         }
 
-        session = await db.GetRaceSessionAsync(player.RaceSessionId);
+        session = await db.GetRaceSessionAsync(player.SessionId);
 
         return Ok(new RaceSessionResponse
         {
@@ -146,18 +146,18 @@ public class MultiplayerController : ControllerBase
             Track = session.Track,
             Status = session.Status,
             MaxPlayers = session.MaxPlayers,
-            CurrentPlayerCount = session.CurrentPlayerCount,
+            CurrentPlayerCount = session.Participants.Count,
             QueueId = session.QueueId,
             CountdownEndsAt = session.CountdownEndsAt.HasValue ? ((DateTimeOffset)session.CountdownEndsAt.Value).ToUnixTimeSeconds() : null,
-            Players = session.Players.Select(p => new RacePlayerResponse
+            Players = session.Participants.Select(p => new RacePlayerResponse
             {
-                UserId = p.Id,
-                Username = p.Username,
-                SynergyId = p.SynergyId,
+                UserId = p.UserId,
+                Username = p.User.Username,
+                SynergyId = p.User.SynergyId,
                 Slot = p.Slot,
                 Status = p.Status,
                 FinishPosition = p.FinishPosition,
-                FinishTime = p.FinishTime,
+                FinishTime = p.RaceTime,
                 IsReady = p.IsReady
             }).ToList()
         });
@@ -183,18 +183,18 @@ public class MultiplayerController : ControllerBase
             Track = session.Track,
             Status = session.Status,
             MaxPlayers = session.MaxPlayers,
-            CurrentPlayerCount = session.CurrentPlayerCount,
+            CurrentPlayerCount = session.Participants.Count,
             QueueId = session.QueueId,
             CountdownEndsAt = session.CountdownEndsAt.HasValue ? ((DateTimeOffset)session.CountdownEndsAt.Value).ToUnixTimeSeconds() : null,
-            Players = session.Players.Select(p => new RacePlayerResponse
+            Players = session.Participants.Select(p => new RacePlayerResponse
             {
-                UserId = p.Id,
-                Username = p.Username,
-                SynergyId = p.SynergyId,
+                UserId = p.UserId,
+                Username = p.User.Username,
+                SynergyId = p.User.SynergyId,
                 Slot = p.Slot,
                 Status = p.Status,
                 FinishPosition = p.FinishPosition,
-                FinishTime = p.FinishTime,
+                FinishTime = p.RaceTime,
                 IsReady = p.IsReady
             }).ToList()
         });
@@ -225,14 +225,7 @@ public class MultiplayerController : ControllerBase
         if (db == null) return StatusCode(500);
 
         // Decompress from Base64 Gzip to plain JSON for storage
-        byte[] gzipData = Convert.FromBase64String(request.CompressedJson);
-        string jsonString;
-        using (var memoryStream = new MemoryStream(gzipData))
-        using (var decompressor = new GZipStream(memoryStream, CompressionMode.Decompress))
-        using (var reader = new StreamReader(decompressor))
-        {
-            jsonString = await reader.ReadToEndAsync();
-        }
+        string jsonString = CommunityServerDatabase.Decompress(request.CompressedJson);
 
         await db.UploadGhostDataAsync(request.SynergyId, request.Track, jsonString);
 
@@ -259,7 +252,7 @@ public class MultiplayerController : ControllerBase
             using (var compressor = new GZipStream(outputStream, CompressionMode.Compress))
             using (var writer = new StreamWriter(compressor))
             {
-                await writer.WriteAsync(rawGhost.RawJson);
+                await writer.WriteAsync(rawGhost.TelemetryData);
             }
             byte[] gzipData = outputStream.ToArray();
             compressedBase64 = Convert.ToBase64String(gzipData);
@@ -267,8 +260,8 @@ public class MultiplayerController : ControllerBase
 
         return Ok(new GhostDataResponse
         {
-            RankedSynergyId = rawGhost.RankedSynergyId,
-            TimeMs = rawGhost.TimeMs,
+            RankedSynergyId = rawGhost.User.SynergyId,
+            TimeMs = rawGhost.RaceTime,
             CompressedJson = compressedBase64,
             UploadedAtUnix = ((DateTimeOffset)rawGhost.UploadedAt).ToUnixTimeSeconds()
         });
@@ -294,11 +287,11 @@ public class MultiplayerController : ControllerBase
         return Ok(new RaceResultResponse
         {
             Id = result.Id,
-            RaceSessionId = result.RaceSessionId,
-            SynergyId = result.SynergyId,
-            Username = result.Username,
+            RaceSessionId = result.SessionId,
+            SynergyId = result.User.SynergyId,
+            Username = result.User.Username,
             FinishPosition = result.FinishPosition,
-            FinishTime = result.FinishTime,
+            FinishTime = result.RaceTime,
             SubmittedAt = ((DateTimeOffset)result.SubmittedAt).ToUnixTimeSeconds()
         });
     }
@@ -319,11 +312,11 @@ public class MultiplayerController : ControllerBase
             Results = results.Select(r => new RaceResultResponse
             {
                 Id = r.Id,
-                RaceSessionId = r.RaceSessionId,
-                SynergyId = r.SynergyId,
-                Username = r.Username,
+                RaceSessionId = r.SessionId,
+                SynergyId = r.User.SynergyId,
+                Username = r.User.Username,
                 FinishPosition = r.FinishPosition,
-                FinishTime = r.FinishTime,
+                FinishTime = r.RaceTime,
                 SubmittedAt = ((DateTimeOffset)r.SubmittedAt).ToUnixTimeSeconds()
             }).ToList()
         });
@@ -342,12 +335,12 @@ public class MultiplayerController : ControllerBase
         var rating = await db.GetRatingAsync(synergyId);
         return Ok(new RatingResponse
         {
-            SynergyId = rating.SynergyId,
-            Username = rating.Username,
+            SynergyId = rating.User.SynergyId,
+            Username = rating.User.Username,
             Rating = rating.Rating,
-            GamesPlayed = rating.GamesPlayed,
-            GamesWon = rating.GamesWon,
-            LastUpdated = ((DateTimeOffset)rating.LastUpdated).ToUnixTimeSeconds()
+            GamesPlayed = rating.Wins + rating.Losses + rating.Draws,
+            GamesWon = rating.Wins,
+            LastUpdated = ((DateTimeOffset)rating.LastMatchAt).ToUnixTimeSeconds()
         });
     }
 
@@ -362,12 +355,12 @@ public class MultiplayerController : ControllerBase
         {
             Entries = leaderboard.Select(e => new LeaderboardEntryResponse
             {
-                SynergyId = e.SynergyId,
-                Username = e.Username,
+                SynergyId = e.User.SynergyId,
+                Username = e.User.Username,
                 Rating = e.Rating,
-                GamesPlayed = e.GamesPlayed,
-                GamesWon = e.GamesWon,
-                LastUpdated = ((DateTimeOffset)e.LastUpdated).ToUnixTimeSeconds()
+                GamesPlayed = e.Wins + e.Losses + e.Draws,
+                GamesWon = e.Wins,
+                LastUpdated = ((DateTimeOffset)e.LastMatchAt).ToUnixTimeSeconds()
             }).ToList()
         });
     }

@@ -116,6 +116,8 @@ public partial class ProgressionController : ControllerBase
             return BadRequest(new { error = "Invalid SynergyId" });
         }
 
+        await SavePlayerProfile(userId, request);
+
         return Ok(new
         {
             success = true,

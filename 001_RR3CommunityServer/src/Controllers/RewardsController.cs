@@ -118,7 +118,8 @@ public partial class RewardsController : ControllerBase
             return BadRequest(new { success = false, error = "Invalid SynergyId" });
         }
 
-        // For now, just return success
+        await RecordGoldPurchase(userId, request);
+
         return Ok(new 
         { 
             success = true, 
@@ -396,6 +397,8 @@ public partial class RewardsController : ControllerBase
                     "UPDATE TimeTrialResults SET CompletionTime = @p0, IsPersonalBest = @p1, CarUsed = @p2, RewardedAt = NULL WHERE UserId = @p3 AND TrialId = @p4",
                     submission.TimeSeconds, isPersonalBest, submission.CarName ?? "", userId, trialId);
             }
+
+            await SaveRecord(trialId, userId, submission.TimeSeconds, submission.CarName);
 
             return Ok(new
             {

@@ -11,13 +11,13 @@ public class TrackingController : ControllerBase
     public ActionResult<SynergyResponse<object>> LogEvent([FromBody] TrackingEvent trackingEvent)
     {
         // Stub: Always return success
-        return Ok(SynergyResponse<object>.Success(null));
+        return Ok(new SynergyResponse<object>(null));
     }
 
     [HttpPost("logEvents")]
     public ActionResult<SynergyResponse<object>> LogEvents([FromBody] List<TrackingEvent> events)
     {
         // Stub: Always return success
-        return Ok(SynergyResponse<object>.Success(null));
+        return Ok(new SynergyResponse<object>(null));
     }
 }

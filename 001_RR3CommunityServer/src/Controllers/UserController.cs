@@ -40,7 +40,7 @@ public class UserController : ControllerBase
                 userId = await App.Database.ExecuteUserDataScalarAsync<int>("SELECT MAX(Id) FROM Users");
             }
 
-            return Ok(SynergyResponse<DeviceIdResponse>.Success(new DeviceIdResponse
+            return Ok(new SynergyResponse<DeviceIdResponse>(new DeviceIdResponse
             {
                 deviceId = deviceId,
                 userId = userId
@@ -68,7 +68,7 @@ public class UserController : ControllerBase
                 "SELECT Id FROM Users WHERE DeviceId = @p0",
                 deviceId);
 
-            return Ok(new SynergyResponse<object> { success = userId > 0 });
+            return Ok(new SynergyResponse<object> { Success = userId > 0 });
         }
         catch (Exception ex)
         {
@@ -99,7 +99,7 @@ public class UserController : ControllerBase
                 anonUid = new Random().NextInt64().ToString();
             }
 
-            return Ok(SynergyResponse<AnonUidResponse>.Success(new AnonUidResponse
+            return Ok(new SynergyResponse<AnonUidResponse>(new AnonUidResponse
             {
                 anonUid = anonUid,
                 playerEmail = "" // No email for anonymous user

@@ -16,6 +16,10 @@ namespace RR3CommunityServer.Data
         public DateTime QueuedAt { get; set; } = DateTime.UtcNow;
         public DateTime? MatchedAt { get; set; }
         public int? SessionId { get; set; }
+        public int QueueId { get; set; }
+
+        [NotMapped]
+        public int Position { get; set; } // 1 for the longest-waiting entry of the queue
         
         public User User { get; set; } = null!;
         public RaceSession? Session { get; set; }
@@ -34,6 +38,8 @@ namespace RR3CommunityServer.Data
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime? StartedAt { get; set; }
         public DateTime? FinishedAt { get; set; }
+        public int? QueueId { get; set; }
+        public DateTime? CountdownEndsAt { get; set; }
         
         public User Host { get; set; } = null!;
         public ICollection<RaceParticipant> Participants { get; set; } = new List<RaceParticipant>();
@@ -52,6 +58,11 @@ namespace RR3CommunityServer.Data
         public int? RewardCash { get; set; }
         public int? RewardXP { get; set; }
         public DateTime JoinedAt { get; set; } = DateTime.UtcNow;
+        public int Slot { get; set; }
+        public DateTime? SubmittedAt { get; set; }
+
+        [NotMapped]
+        public string Status => SubmittedAt != null ? "finished" : IsReady ? "ready" : "joined";
         
         public RaceSession Session { get; set; } = null!;
         public User User { get; set; } = null!;

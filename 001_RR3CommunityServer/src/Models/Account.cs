@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using RR3CommunityServer.Data;
 
 namespace RR3CommunityServer.Models;
@@ -21,6 +22,12 @@ public class Account
     public string? EmailVerificationToken { get; set; }
     public string? PasswordResetToken { get; set; }
     public DateTime? PasswordResetExpiry { get; set; }
+
+    /// <summary>
+    /// Set by sign-in: true for the first account made.
+    /// </summary>
+    [NotMapped]
+    public bool IsAdmin { get; set; }
 
     // Link to game user profile for loading game data
     public int? UserId { get; set; }
