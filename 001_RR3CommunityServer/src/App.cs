@@ -85,7 +85,9 @@ public class SqlDatabase(string connectionString)
             var row = new DataRow();
             for (var i = 0; i < reader.FieldCount; i++)
             {
-                row.Values[reader.GetName(i)] = reader.GetValue(i);
+                // A date comes back as DateOnly; the callers read it as DateTime.
+                var value = reader.GetValue(i);
+                row.Values[reader.GetName(i)] = value is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : value;
             }
             table.Rows.Add(row);
         }

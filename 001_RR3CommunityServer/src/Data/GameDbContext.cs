@@ -55,6 +55,7 @@ public class GameDbContext : DbContext
         modelBuilder.Entity<TimeTrialResult>().ToTable("timetrialresults");
         modelBuilder.Entity<PlayerProfile>().ToTable("playerprofile");
         modelBuilder.Entity<RaceSession>().HasOne(s => s.Host).WithMany().HasForeignKey(s => s.HostUserId);
+        modelBuilder.Entity<MatchmakingQueue>().HasOne(q => q.Session).WithMany().OnDelete(DeleteBehavior.SetNull);
 
         modelBuilder.Entity<CatalogCategory>().HasData(
             new CatalogCategory { Id = 1, Name = "Cars", IconUrl = "/synergy/content/download/textures/icon_cars" },
