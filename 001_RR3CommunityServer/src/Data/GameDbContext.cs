@@ -94,7 +94,7 @@ public class GameDbContext : DbContext
         var user = await db.Users.FirstOrDefaultAsync(u => u.SynergyId == synergyId);
         if (user is null)
         {
-            user = new User { SynergyId = synergyId, Username = synergyId, DateTimeSpentPlaying = DateTime.UtcNow };
+            user = new User { SynergyId = synergyId, Username = synergyId };
             db.Users.Add(user);
             await db.SaveChangesAsync();
         }

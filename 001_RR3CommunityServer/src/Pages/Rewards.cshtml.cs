@@ -32,6 +32,7 @@ public class RewardsModel : PageModel
         ActiveTimeTrials = await db.TimeTrials.CountAsync(t => t.IsActive);
         // A sum into an int, so a very large total would overflow.
         TotalGoldDistributed = await db.DailyRewards.SumAsync(r => r.GoldAmount);
+        TrialCompletions = await db.TimeTrialSubmissions.CountAsync();
 
         TimeTrials = await db.TimeTrials.OrderByDescending(t => t.CreatedAt).ToListAsync();
         RecentRewards = await db.DailyRewards.OrderByDescending(r => r.ClaimedAt).Take(50).ToListAsync();
