@@ -43,6 +43,11 @@ public class MultiplayerTests(ServerFixture server)
         Assert.Equal(sessionId, status.GetProperty("sessionId").GetInt32());
         var session = await JsonAsync(await server.Game(first).GetAsync($"{Api}/session/{sessionId}"));
         Assert.Equal([first, second], session.GetProperty("players").EnumerateArray().Select(p => p.GetProperty("synergyId").GetString()));
+
+        await server.Game(first).PostAsJsonAsync($"{Api}/race/submit", new { sessionId, synergyId = first, finishPosition = 1, finishTime = 60.0 });
+        await server.Game(second).PostAsJsonAsync($"{Api}/race/submit", new { sessionId, synergyId = second, finishPosition = 2, finishTime = 62.0 });
+        var again = await JsonAsync(await server.Game(first).PostAsJsonAsync($"{Api}/matchmaking/queue", new { queueId }));
+        Assert.Equal("queued", again.GetProperty("status").GetString());
     }
 
     [Fact]

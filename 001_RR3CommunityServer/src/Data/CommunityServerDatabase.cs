@@ -26,13 +26,13 @@ public class CommunityServerDatabase(GameDbContext db) : ICommunityServerDatabas
     }
 
     // Matchmaking: a player waiting in the same queue is matched with the newcomer into a new
-    // race session; otherwise the newcomer waits.
+    // race session; otherwise the newcomer waits. A match holds until its race has finished.
 
     public async Task<MatchmakingQueue> JoinMatchmakingQueueAsync(string synergyId, int queueId)
     {
         var user = await UserAsync(synergyId);
         var entry = await GetMatchmakingStatusAsync(synergyId, queueId);
-        if (entry is { Status: "queued" or "matched" })
+        if (entry is { Status: "queued" } or { Status: "matched", Session.Status: not "finished" })
         {
             return entry;
         }
@@ -63,7 +63,7 @@ public class CommunityServerDatabase(GameDbContext db) : ICommunityServerDatabas
 
     public async Task<MatchmakingQueue?> GetMatchmakingStatusAsync(string synergyId, int queueId)
     {
-        var entry = await db.MatchmakingQueue
+        var entry = await db.MatchmakingQueue.Include(q => q.Session)
             .Where(q => q.User.SynergyId == synergyId && q.QueueId == queueId && q.Status != "cancelled")
             .OrderByDescending(q => q.Id)
             .FirstOrDefaultAsync();
