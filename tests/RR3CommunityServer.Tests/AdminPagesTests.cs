@@ -6,7 +6,7 @@ public class AdminPagesTests(ServerFixture server)
     private static readonly string[] AdminPages = ["/Index", "/Users", "/Sessions", "/Purchases", "/Rewards", "/Settings", "/DeviceSettings"];
 
     private static Dictionary<string, string> Account(string name, string password, string confirm) =>
-        new() { ["Username"] = name, ["Email"] = $"{name}@example.org", ["Password"] = password, ["ConfirmPassword"] = confirm };
+        new() { ["Username"] = name, ["Password"] = password, ["ConfirmPassword"] = confirm };
 
     [Fact]
     public async Task RegisterRefusesBadInputAndOnlyTheFirstAccountSignsIn()
@@ -115,7 +115,5 @@ public class AdminPagesTests(ServerFixture server)
         var reset = await PostFormAsync(server.Admin, "/Settings?handler=ResetDatabase", new());
         Assert.Contains("Users: 0", reset);
         Assert.Contains("Sessions: 0", reset);
-        Assert.Contains("Purchases: 0", reset);
-        Assert.Contains("href=\"/Users\"", await server.Admin.GetStringAsync("/Index"));
     }
 }

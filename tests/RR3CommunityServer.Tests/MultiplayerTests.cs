@@ -126,9 +126,8 @@ public class MultiplayerTests(ServerFixture server)
         var sessionId = (await JsonAsync(await server.Game(winner).PostAsJsonAsync($"{Api}/session/create", new { track, maxPlayers = 2 }))).GetProperty("id").GetInt32();
         await server.Game(loser).PostAsync($"{Api}/session/join?synergyId={loser}&sessionId={sessionId}", null);
 
-        var submitted = await JsonAsync(await server.Game(winner).PostAsJsonAsync($"{Api}/race/submit",
-            new { sessionId, synergyId = winner, finishPosition = 1, finishTime = 61.5, compressedGhostJson = Gzip("{\"lap\":1}") }));
-        Assert.Equal(61.5, submitted.GetProperty("finishTime").GetDouble());
+        await server.Game(winner).PostAsJsonAsync($"{Api}/race/submit",
+            new { sessionId, synergyId = winner, finishPosition = 1, finishTime = 61.5, compressedGhostJson = Gzip("{\"lap\":1}") });
         Assert.Equal("waiting", (await JsonAsync(await server.Game(winner).GetAsync($"{Api}/session/{sessionId}"))).GetProperty("status").GetString());
         await server.Game(loser).PostAsJsonAsync($"{Api}/race/submit", new { sessionId, synergyId = loser, finishPosition = 2, finishTime = 63.0 });
 

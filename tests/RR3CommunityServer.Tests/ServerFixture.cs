@@ -7,10 +7,6 @@ using RR3CommunityServer.Data;
 
 namespace RR3CommunityServer.Tests;
 
-/// <summary>
-/// The whole program, started once on the PostgreSQL that scripts/test.sh provides
-/// (Config__ConnectionString), with its folders in a temporary root and the stand-in asset tool.
-/// </summary>
 public class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("rr3-test").FullName;
@@ -35,7 +31,6 @@ public class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(DataFolder);
-        // The first account made is the admin.
         Admin = Browser();
         await PostFormAsync(Admin, "/Register", new() { ["Username"] = "admin", ["Password"] = "secret", ["ConfirmPassword"] = "secret" });
         await PostFormAsync(Admin, "/Login", new() { ["Username"] = "admin", ["Password"] = "secret" });
@@ -45,9 +40,6 @@ public class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = true, HandleCookies = true });
 
-    /// <summary>
-    /// A game client; with an id it sends the SynergyID header, quoted as the game does.
-    /// </summary>
     public HttpClient Game(string? synergyId = null)
     {
         var client = CreateClient();
@@ -58,9 +50,6 @@ public class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return client;
     }
 
-    /// <summary>
-    /// A new player id, made a user through the progression API.
-    /// </summary>
     public async Task<string> NewPlayerAsync(string name = "player")
     {
         var synergyId = $"{name}{Guid.NewGuid():N}"[..20];
@@ -70,9 +59,6 @@ public class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     public static GameDbContext Database() => new();
 
-    /// <summary>
-    /// Opens the page, then posts the form with its antiforgery token; returns the page reached.
-    /// </summary>
     public static async Task<string> PostFormAsync(HttpClient client, string path, Dictionary<string, string> form)
     {
         var page = await client.GetStringAsync(path.Split('?')[0]);
