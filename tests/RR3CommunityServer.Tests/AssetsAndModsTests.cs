@@ -37,17 +37,22 @@ public class AssetsAndModsTests(ServerFixture server)
     {
         var folder = NewDataFolder();
         var client = server.Game();
+        var minute = TimeSpan.FromMinutes(1);
         const string api = "/api/AssetManagement";
+        var talkative = Path.Combine(server.Root, "talkative-tool");
+        File.WriteAllText(talkative, $"#!/bin/sh\nyes | head -c 99999; yes | head -c 99999 >&2\nexec '{Config.AssetUtilPath}' \"$@\"\n");
+        File.SetUnixFileMode(talkative, File.GetUnixFileMode(Config.AssetUtilPath));
+        Config.AssetUtilPath = talkative;
 
-        var extract = await client.PostAsJsonAsync($"{api}/extract", new { fileName = $"{folder}/engine_sound.bnk", outputPath = $"{folder}/engine.wav" });
+        var extract = await client.PostAsJsonAsync($"{api}/extract", new { fileName = $"{folder}/engine_sound.bnk", outputPath = $"{folder}/engine.wav" }).WaitAsync(minute);
         Assert.True((await JsonAsync(extract)).GetProperty("success").GetBoolean());
         Assert.Equal("engine bank", File.ReadAllText(Path.Combine(server.ExtractedFolder, folder, "engine.wav")));
 
-        var pack = await client.PostAsJsonAsync($"{api}/pack", new { fileName = folder, outputPath = $"{folder}.bnk" });
+        var pack = await client.PostAsJsonAsync($"{api}/pack", new { fileName = folder, outputPath = $"{folder}.bnk" }).WaitAsync(minute);
         Assert.True((await JsonAsync(pack)).GetProperty("success").GetBoolean());
         Assert.Equal("engine bank", File.ReadAllText(Path.Combine(server.PackedFolder, $"{folder}.bnk")));
 
-        var batch = (await JsonAsync(await client.PostAsJsonAsync($"{api}/batch-extract", new { inputDirectory = folder, outputDirectory = $"batch-{folder}" }))).GetProperty("data");
+        var batch = (await JsonAsync(await client.PostAsJsonAsync($"{api}/batch-extract", new { inputDirectory = folder, outputDirectory = $"batch-{folder}" }).WaitAsync(minute))).GetProperty("data");
         Assert.Equal(1, batch.GetProperty("successful").GetInt32());
         Assert.True(File.Exists(Path.Combine(server.ExtractedFolder, $"batch-{folder}", "engine_sound.wav")));
 
@@ -102,10 +107,13 @@ public class AssetsAndModsTests(ServerFixture server)
         var client = server.Game();
         var name = $"pack {Guid.NewGuid():N}";
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/modding/api/modpack/create", new { packName = name, carIds = Array.Empty<string>() })).StatusCode);
-        (await client.PostAsJsonAsync("/modding/api/modpack/create", new { packName = name, carIds = new[] { "zoom" } })).EnsureSuccessStatusCode();
+        foreach (var packName in new[] { name, $"{name} too" })
+        {
+            (await client.PostAsJsonAsync("/modding/api/modpack/create", new { packName, carIds = new[] { "zoom" } })).EnsureSuccessStatusCode();
+        }
 
         var packs = (await JsonAsync(await client.GetAsync("/modding/api/modpacks"))).GetProperty("modPacks");
-        Assert.Contains(packs.EnumerateArray(), p => p.GetProperty("packName").GetString() == name);
+        Assert.Equal(2, packs.EnumerateArray().Count(p => p.GetProperty("packName").GetString()!.StartsWith(name)));
     }
 
     [Fact]

@@ -13,6 +13,9 @@ public class DeviceApiTests(ServerFixture server)
         Assert.True(first.GetProperty("userId").GetInt32() > 0);
         Assert.Equal(first.GetProperty("userId").GetInt32(), again.GetProperty("userId").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/user/api/android/getDeviceID?deviceId=")).StatusCode);
+        var together = await Task.WhenAll(Enumerable.Range(0, 8).Select(async i =>
+            (await JsonAsync(await client.GetAsync($"/user/api/android/getDeviceID?deviceId={device}{i}"))).GetProperty("data").GetProperty("userId").GetInt32()));
+        Assert.Equal(8, together.Distinct().Count());
 
         Assert.True((await JsonAsync(await client.GetAsync($"/user/api/android/validateDeviceID?deviceId={device}"))).GetProperty("success").GetBoolean());
         Assert.False((await JsonAsync(await client.GetAsync("/user/api/android/validateDeviceID?deviceId=never-seen"))).GetProperty("success").GetBoolean());
@@ -46,7 +49,8 @@ public class DeviceApiTests(ServerFixture server)
 
         await PostFormAsync(server.Admin, "/DeviceSettings?handler=AddOrUpdate", new() { ["deviceId"] = device, ["mode"] = "offline", ["serverUrl"] = "" });
         Assert.Equal("offline", (await JsonAsync(await client.GetAsync($"/api/settings/getUserSettings?deviceId={device}"))).GetProperty("mode").GetString());
-        var all = await JsonAsync(await client.GetAsync("/api/settings/getAllUserSettings"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/settings/getAllUserSettings")).StatusCode);
+        var all = await JsonAsync(await server.Admin.GetAsync("/api/settings/getAllUserSettings"));
         Assert.Contains(all.EnumerateArray(), s => s.GetProperty("deviceId").GetString() == device);
 
         var after = await PostFormAsync(server.Admin, "/DeviceSettings?handler=Delete", new() { ["deviceId"] = device });

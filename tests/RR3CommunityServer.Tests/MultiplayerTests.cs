@@ -125,6 +125,8 @@ public class MultiplayerTests(ServerFixture server)
         var track = $"track-{Guid.NewGuid():N}";
         var sessionId = (await JsonAsync(await server.Game(winner).PostAsJsonAsync($"{Api}/session/create", new { track, maxPlayers = 2 }))).GetProperty("id").GetInt32();
         await server.Game(loser).PostAsync($"{Api}/session/join?synergyId={loser}&sessionId={sessionId}", null);
+        var forged = await server.Game(loser).PostAsJsonAsync($"{Api}/race/submit", new { sessionId, synergyId = winner, finishPosition = 2, finishTime = 99.0 });
+        Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
 
         await server.Game(winner).PostAsJsonAsync($"{Api}/race/submit",
             new { sessionId, synergyId = winner, finishPosition = 1, finishTime = 61.5, compressedGhostJson = Gzip("{\"lap\":1}") });

@@ -21,6 +21,7 @@ public class ProgressionTests(ServerFixture server)
         Assert.Equal("AB", loaded.GetProperty("clanTag").GetString());
         Assert.Equal(JsonValueKind.Null, loaded.GetProperty("clanName").ValueKind);
         Assert.NotEqual(JsonValueKind.Null, loaded.GetProperty("lastSave").ValueKind);
+        Assert.Equal(JsonValueKind.Null, loaded.GetProperty("lastLogin").ValueKind);
         Assert.Equal(7, (await JsonAsync(await client.GetAsync($"/synergy/progression/player/{id}"))).GetProperty("level").GetInt32());
     }
 

@@ -80,7 +80,7 @@ public class RewardsTests(ServerFixture server)
         var id = await server.NewPlayerAsync();
         async Task<JsonElement> Submit(double seconds) => await JsonAsync(await client.PostAsJsonAsync(
             $"/synergy/rewards/timetrials/{trialId}/submit", new { synergyId = id, timeSeconds = seconds, carName = "GT3" }));
-        Assert.False((await Submit(95)).GetProperty("isPersonalBest").GetBoolean());
+        Assert.True((await Submit(95)).GetProperty("isPersonalBest").GetBoolean());
         Assert.True((await Submit(91.25)).GetProperty("isPersonalBest").GetBoolean());
 
         var results = await JsonAsync(await client.GetAsync($"/synergy/rewards/timetrials/player/{id}/results?trialId={trialId}"));
@@ -89,6 +89,7 @@ public class RewardsTests(ServerFixture server)
         var claimUrl = $"/synergy/rewards/timetrials/{trialId}/claim";
         var claim = await JsonAsync(await client.PostAsJsonAsync(claimUrl, new { synergyId = id }));
         Assert.Equal(15, claim.GetProperty("goldReward").GetInt32());
+        Assert.False((await Submit(99)).GetProperty("isPersonalBest").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync(claimUrl, new { synergyId = id })).StatusCode);
 
         await PostFormAsync(server.Admin, "/Rewards?handler=ToggleTrial", new() { ["trialId"] = trialId.ToString() });

@@ -51,10 +51,12 @@ namespace RR3CommunityServer.Controllers
                 if (process == null)
                     return StatusCode(500, new { success = false, message = "Failed to start extraction process" });
 
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync();
 
-                var stdout = await process.StandardOutput.ReadToEndAsync();
-                var stderr = await process.StandardError.ReadToEndAsync();
+                var stdout = await stdoutTask;
+                var stderr = await stderrTask;
 
                 return Ok(new SynergyResponse<object>
                 {
@@ -114,10 +116,12 @@ namespace RR3CommunityServer.Controllers
                 if (process == null)
                     return StatusCode(500, new { success = false, message = "Failed to start packing process" });
 
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync();
 
-                var stdout = await process.StandardOutput.ReadToEndAsync();
-                var stderr = await process.StandardError.ReadToEndAsync();
+                var stdout = await stdoutTask;
+                var stderr = await stderrTask;
 
                 return Ok(new SynergyResponse<object>
                 {
@@ -176,7 +180,8 @@ namespace RR3CommunityServer.Controllers
                     };
 
                     using var process = Process.Start(processInfo);
-                    await process!.WaitForExitAsync();
+                    await process!.StandardOutput.ReadToEndAsync();
+                    await process.WaitForExitAsync();
 
                     results.Add(new
                     {

@@ -251,7 +251,7 @@ namespace RR3CommunityServer.Controllers
                     type = "mod_pack"
                 };
 
-                var packId = $"pack_{DateTime.UtcNow:yyyyMMdd_HHmmss}";
+                var packId = $"pack_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid().ToString("N")[..8]}";
                 var metadataPath = Path.Combine(Config.ContentFolder, $"{packId}.json");
                 await System.IO.File.WriteAllTextAsync(metadataPath, JsonSerializer.Serialize(modPack, new JsonSerializerOptions { WriteIndented = true }));
 

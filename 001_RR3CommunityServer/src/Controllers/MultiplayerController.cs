@@ -271,7 +271,7 @@ public class MultiplayerController : ControllerBase
     public async Task<ActionResult<RaceResultResponse>> SubmitRaceResult([FromBody] SubmitRaceResultRequest request)
     {
         var user = HttpContext.Items["SynergyUser"] as User;
-        if (user == null)
+        if (user == null || user.SynergyId != request.SynergyId)
             return Unauthorized(new SynergyErrorResponse("542", "AuthFail"));
 
         var db = HttpContext.Items["Database"] as ICommunityServerDatabase;

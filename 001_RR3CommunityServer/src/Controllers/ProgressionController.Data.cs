@@ -47,7 +47,7 @@ public partial class ProgressionController
         profile.ClanName = request.ClanName;
         profile.ClanTag = request.ClanTag;
         profile.LastSave = DateTime.UtcNow;
-        profile.LastLogin = request.LastLogin ?? profile.LastSave;
+        profile.LastLogin = request.LastLogin;
         await db.SaveChangesAsync();
     }
 }

@@ -155,8 +155,8 @@ public partial class ProgressionController : ControllerBase
             gold = (int)playerProfile["Gold"],
             clanName = playerProfile["ClanName"] == DBNull.Value ? null : (string)playerProfile["ClanName"],
             clanTag = playerProfile["ClanTag"] == DBNull.Value ? null : (string)playerProfile["ClanTag"],
-            lastLogin = (DateTime?)playerProfile["LastLogin"],
-            lastSave = (DateTime?)playerProfile["LastSave"]
+            lastLogin = playerProfile["LastLogin"] as DateTime?,
+            lastSave = playerProfile["LastSave"] as DateTime?
         });
     }
 }

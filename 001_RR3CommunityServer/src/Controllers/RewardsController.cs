@@ -372,7 +372,7 @@ public partial class RewardsController : ControllerBase
                 "SELECT CompletionTime, IsPersonalBest FROM TimeTrialResults WHERE UserId = @p0 AND TrialId = @p1", 
                 userId, trialId);
 
-            bool isPersonalBest = false;
+            bool isPersonalBest = true;
             bool isNewTime = true;
 
             if (!existingResult.IsEmpty)
@@ -390,15 +390,16 @@ public partial class RewardsController : ControllerBase
                     "INSERT INTO TimeTrialResults (UserId, TrialId, CompletionTime, IsPersonalBest, CarUsed, RewardedAt) VALUES (@p0, @p1, @p2, @p3, @p4, NULL)",
                     userId, trialId, submission.TimeSeconds, isPersonalBest, submission.CarName ?? "");
             }
-            else
+            else if (isNewTime)
             {
-                // Update existing result, reset RewardedAt
+                // Update existing result with the better time, reset RewardedAt
                 await App.Database.ExecuteUserDataNonQueryAsync(
                     "UPDATE TimeTrialResults SET CompletionTime = @p0, IsPersonalBest = @p1, CarUsed = @p2, RewardedAt = NULL WHERE UserId = @p3 AND TrialId = @p4",
                     submission.TimeSeconds, isPersonalBest, submission.CarName ?? "", userId, trialId);
             }
 
-            await SaveRecord(trialId, userId, submission.TimeSeconds, submission.CarName);
+            if (isNewTime)
+                await SaveRecord(trialId, userId, submission.TimeSeconds, submission.CarName);
 
             return Ok(new
             {

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using RR3CommunityServer.Models;
@@ -107,6 +108,7 @@ public class ServerSettingsController : ControllerBase
         }
     }
 
+    [Authorize]
     [HttpGet("getAllUserSettings")]
     public async Task<ActionResult<List<UserSettings>>> GetAllUserSettings()
     {

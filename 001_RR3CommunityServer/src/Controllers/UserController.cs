@@ -37,7 +37,7 @@ public class UserController : ControllerBase
                 );
 
                 // Get the new user's ID
-                userId = await App.Database.ExecuteUserDataScalarAsync<int>("SELECT MAX(Id) FROM Users");
+                userId = await App.Database.ExecuteUserDataScalarAsync<int>("SELECT Id FROM Users WHERE DeviceId = @p0", deviceId);
             }
 
             return Ok(new SynergyResponse<DeviceIdResponse>(new DeviceIdResponse

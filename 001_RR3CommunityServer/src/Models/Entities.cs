@@ -154,6 +154,7 @@ public class Gift
     public string GiftType { get; set; } = "";
     public string? GiftData { get; set; }
     public string? Message { get; set; }
+    [ConcurrencyCheck]
     public bool IsClaimed { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? ClaimedAt { get; set; }
