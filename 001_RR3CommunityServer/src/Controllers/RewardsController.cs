@@ -399,7 +399,9 @@ public partial class RewardsController : ControllerBase
             }
 
             if (isNewTime)
+            {
                 await SaveRecord(trialId, userId, submission.TimeSeconds, submission.CarName);
+            }
 
             return Ok(new
             {
