@@ -22,7 +22,7 @@ namespace RR3CommunityServer.Controllers
 
                 if (Directory.Exists(dataPath))
                 {
-                    var files = Directory.GetFiles(dataPath, "*.bnk", SearchOption.AllDirectories)
+                    assets = Directory.GetFiles(dataPath, "*.bnk", SearchOption.AllDirectories)
                         .Concat(Directory.GetFiles(dataPath, "*.xap", SearchOption.AllDirectories))
                         .Where(f => category == null || GetAssetCategory(f) == category)
                         .Select(f => new AssetManifestEntry
@@ -35,8 +35,6 @@ namespace RR3CommunityServer.Controllers
                         })
                         .Where(e => category == null || e.Category == category)
                         .ToList();
-
-                    assets = files;
                 }
 
                 return Ok(new SynergyResponse<List<AssetManifestEntry>>

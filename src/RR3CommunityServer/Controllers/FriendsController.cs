@@ -726,7 +726,7 @@ public class FriendsController : ControllerBase
                 .ToListAsync();
 
             // Get leaders info and member counts
-            var clubs_list = new List<ClubInfo>();
+            var clubsList = new List<ClubInfo>();
             foreach (var club in clubs)
             {
                 var leader = await context.Users
@@ -735,7 +735,7 @@ public class FriendsController : ControllerBase
                 var memberCount = await context.ClubMembers
                     .CountAsync(m => m.ClubId == club.ClubId && m.MemberStatus == "approved");
 
-                clubs_list.Add(new ClubInfo
+                clubsList.Add(new ClubInfo
                 {
                     ClubId = club.ClubId,
                     ClubName = club.ClubName,
@@ -753,8 +753,8 @@ public class FriendsController : ControllerBase
             return Ok(new ClubsListResponse
             {
                 Status = "success",
-                Clubs = clubs_list,
-                Count = clubs_list.Count
+                Clubs = clubsList,
+                Count = clubsList.Count
             });
         }
         catch (Exception ex)

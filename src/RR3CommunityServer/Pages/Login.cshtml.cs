@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.AspNetCore.Authentication;
@@ -47,16 +48,16 @@ public class LoginModel : PageModel
         // Create claims
         var claims = new[]
         {
-            new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.Name, user.Username),
-            new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.Role, "Administrator"),
-            new System.Security.Claims.Claim("UserId", user.Id.ToString()),
-            new System.Security.Claims.Claim("IsAdmin", "true")
+            new Claim(ClaimTypes.Name, user.Username),
+            new Claim(ClaimTypes.Role, "Administrator"),
+            new Claim("UserId", user.Id.ToString()),
+            new Claim("IsAdmin", "true")
         };
         
         // The scheme on the identity must match the one passed to SignInAsync, or the cookie
         // handler will not accept it.
-        var identity = new System.Security.Claims.ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
-        var principal = new System.Security.Claims.ClaimsPrincipal(identity);
+        var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
+        var principal = new ClaimsPrincipal(identity);
         
         await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
         
