@@ -75,7 +75,7 @@ namespace RR3CommunityServer.Data
         public string Track { get; set; } = string.Empty;
         public string CarId { get; set; } = string.Empty;
         public double RaceTime { get; set; }
-        public string TelemetryData { get; set; } = string.Empty; // Base64 encoded
+        public string TelemetryData { get; set; } = string.Empty; // Plain JSON; sent and received as Base64 gzip
         public DateTime UploadedAt { get; set; } = DateTime.UtcNow;
         public int Downloads { get; set; }
         
